@@ -41,7 +41,7 @@ namespace PrimeSaveFileManager
         /// <param name="Path">The file to read.</param>
         public BitReader(string Path)
         {
-            Reader = new FileStream(Path, FileMode.Open);
+            Reader = new FileStream(Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             SetPosition(0, 0);
         }
 

@@ -97,7 +97,7 @@ namespace PrimeSaveFileManager
             int Save2 = 0x4040;
 
             // Two copies of the save data are kept; the ID word 4 bytes into each is compared to
-            // choose which copy to read.
+            // choose the newer copy, the one with the higher ID.
             Reader.SetPosition(Save1 + 0x4, 0);
             Reader.SetPosition(Save1 + 0x4, 0);
             int SaveID1 = Reader.ReadInt();
@@ -106,10 +106,10 @@ namespace PrimeSaveFileManager
             int SaveID2 = Reader.ReadInt();
 
             int Offset;
-            if(SaveID1 == SaveID2)
+            if(SaveID1 >= SaveID2)
             {
-                // The first copy is used only when both IDs match; otherwise the second one is
-                // read.
+                // The first copy is used when it is newer or both IDs match; otherwise the second
+                // one is read.
                 Offset = Save1;
             }
             else

@@ -61,16 +61,18 @@ namespace PrimeSaveFileManager.Tests
             return Output.Replace("\r\n", "\n");
         }
 
-        private static string RunOn(byte[] Data)
+        private static string RunOn(byte[] Data, bool ReadOnly = false)
         {
             string Path = System.IO.Path.GetTempFileName();
             try
             {
                 File.WriteAllBytes(Path, Data);
+                File.SetAttributes(Path, ReadOnly ? FileAttributes.ReadOnly : FileAttributes.Normal);
                 return Run(Path);
             }
             finally
             {
+                File.SetAttributes(Path, FileAttributes.Normal);
                 File.Delete(Path);
             }
         }
@@ -83,19 +85,21 @@ namespace PrimeSaveFileManager.Tests
             WriteTimer(Data, 0x196D, 2, 59.25);
             WriteTimer(Data, 0x1D19, 2, 7200.125);
 
+            // A save file only needs reading, so a read-only one is read too.
             Assert.EndsWith("File 1\nIn-Game Time: 1:02:05.500\nFile 2\nIn-Game Time: 0:00:59.250\n"
-                + "File 3\nIn-Game Time: 2:00:00.125\n", RunOn(Data));
+                + "File 3\nIn-Game Time: 2:00:00.125\n", RunOn(Data, true));
         }
 
         [Theory]
-        [InlineData(true, "File 1\nIn-Game Time: 0:00:10.000\nFile 3\nIn-Game Time: 0:00:30.000\n")]
-        [InlineData(false, "File 1\nIn-Game Time: 1:00:00.000\nFile 2\nIn-Game Time: 2:00:00.000\n"
+        [InlineData(7UL, 7UL, "File 1\nIn-Game Time: 0:00:10.000\nFile 3\nIn-Game Time: 0:00:30.000\n")]
+        [InlineData(8UL, 7UL, "File 1\nIn-Game Time: 0:00:10.000\nFile 3\nIn-Game Time: 0:00:30.000\n")]
+        [InlineData(7UL, 8UL, "File 1\nIn-Game Time: 1:00:00.000\nFile 2\nIn-Game Time: 2:00:00.000\n"
             + "File 3\nIn-Game Time: 3:00:00.000\n")]
-        public void SecondGameReadsTheChosenCopyAndSkipsUnmarkedSlots(bool SameIds, string Expected)
+        public void SecondGameReadsTheNewerCopyAndSkipsUnmarkedSlots(ulong FirstId, ulong SecondId, string Expected)
         {
             var Data = NewSave("G2ME01", 0x6000);
-            WriteBits(Data, (0x2040 + 4) * 8, 7, 32);
-            WriteBits(Data, (0x4040 + 4) * 8, SameIds ? 7UL : 8UL, 32);
+            WriteBits(Data, (0x2040 + 4) * 8, FirstId, 32);
+            WriteBits(Data, (0x4040 + 4) * 8, SecondId, 32);
             int[] SlotOffsets = { 0x157, 0xB8F, 0x15C7 };
             foreach (int Copy in new[] { 0x2040, 0x4040 })
             {
