@@ -102,36 +102,36 @@ namespace PrimeSaveFileManager
       
 
             //Convert it to bits, store it in a list.
-            var Big = new List<bool>(Data.Length * 8);
+            var Bits = new List<bool>(Data.Length * 8);
             foreach (var b in Data)
             {
                 // BitArray lists a byte's bits least significant first, so each byte is reversed
                 // to put the stream in most-significant-first order.
-                var fart = new BitArray(new[] { b });
-                bool[] sheet = new bool[fart.Length];
-                fart.CopyTo(sheet, 0);
-                Big.AddRange(sheet.Reverse());
+                var ByteBits = new BitArray(new[] { b });
+                bool[] BitValues = new bool[ByteBits.Length];
+                ByteBits.CopyTo(BitValues, 0);
+                Bits.AddRange(BitValues.Reverse());
             }
 
 
             //Remove used bits from previous reads.
-            Big.RemoveRange(0, BitPosition);
+            Bits.RemoveRange(0, BitPosition);
             // Drops the bits after the requested range so exactly BitCount remain.
-            Big.RemoveRange(BitCount, Big.Count - (BitCount));
+            Bits.RemoveRange(BitCount, Bits.Count - BitCount);
             // Reverses the whole run so the last bit read becomes bit 0. BitArray.CopyTo then
             // packs it into little-endian bytes. Bytes 0x12 0x34 read as 16 bits come back as 0x34
             // 0x12, which BitConverter turns into 0x1234.
-            Big.Reverse();
+            Bits.Reverse();
             //Convert bits to bytes
-            var Result = new BitArray(Big.ToArray());
+            var Result = new BitArray(Bits.ToArray());
             // A count that is not a multiple of 8 is padded to whole bytes, with the high bits of
             // the last byte left zero.
-            byte[] ResultChanged = new byte[RoundUp(BitCount, 8) / 8];
-            Result.CopyTo(ResultChanged, 0);
+            byte[] ResultBytes = new byte[RoundUp(BitCount, 8) / 8];
+            Result.CopyTo(ResultBytes, 0);
 
             //Update Position
             IncreasePosition(0, BitCount);
-            return ResultChanged;
+            return ResultBytes;
 
         }
 
@@ -141,10 +141,10 @@ namespace PrimeSaveFileManager
         /// </summary>
         private int ByteCount(int BitCount)
         {
-            int x = ((BitCount + BitPosition) / 8) + 1;
+            int Count = ((BitCount + BitPosition) / 8) + 1;
             if ((BitCount + BitPosition) % 8 == 0)
-            { x--; }
-            return x;
+            { Count--; }
+            return Count;
         }
 
 
