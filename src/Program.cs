@@ -99,7 +99,6 @@ namespace PrimeSaveFileManager
             // Two copies of the save data are kept; the ID word 4 bytes into each is compared to
             // choose the newer copy, the one with the higher ID.
             Reader.SetPosition(Save1 + 0x4, 0);
-            Reader.SetPosition(Save1 + 0x4, 0);
             int SaveID1 = Reader.ReadInt();
 
             Reader.SetPosition(Save2 + 0x04, 0);
@@ -174,7 +173,7 @@ namespace PrimeSaveFileManager
                 
                 Console.WriteLine("File {0}", FileNo);
                 // Timer holds seconds. For example, 3725.5 prints as "1:02:05.500".
-                Console.WriteLine("In-Game Time: {0}", TimeSpan.FromSeconds((Timer)).ToString(@"h\:mm\:ss\.fff"));
+                Console.WriteLine("In-Game Time: {0}", TimeSpan.FromSeconds(Timer).ToString(@"h\:mm\:ss\.fff"));
 
             }
         }
